@@ -25,7 +25,7 @@ namespace UpgradePluginContract.Tests
                 Assert.Equal("1.01", standIn.BootVersion);
                 Assert.Equal("2.01", standIn.FirmwareVersion);
                 Assert.Equal("2.01", standIn.DeviceVersion);
-                Assert.Equal(new ushort[] { 21, 5, 250, 25, 300 }, new[] { standIn["Comms.UnitId"], standIn["Comms.Timeout"], standIn["Loop.Setpoint"], standIn["Loop.ProportionalBand"], standIn["Alarm.Threshold"] });
+                Assert.Equal(new ushort[] { 21, 5, 250, 25, 300 }, Host.Configuration(standIn));
             }
         }
 

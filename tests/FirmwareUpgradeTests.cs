@@ -24,7 +24,7 @@ namespace UpgradePluginContract.Tests
 
                 Assert.Equal("2.05", standIn.FirmwareVersion);
                 Assert.Equal("2.05", standIn.DeviceVersion);
-                Assert.Equal(new ushort[] { 11, 5, 250, 25, 300 }, new[] { standIn["Comms.UnitId"], standIn["Comms.Timeout"], standIn["Loop.Setpoint"], standIn["Loop.ProportionalBand"], standIn["Alarm.Threshold"] });
+                Assert.Equal(new ushort[] { 11, 5, 250, 25, 300 }, Host.Configuration(standIn));
                 Assert.Equal(1, standIn["Comms.PasswordSet"]);
                 Assert.Equal(StandInDevice.OperatorMode, standIn["Instrument.Mode"]);
             }

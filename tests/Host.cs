@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using Evritor.UpgradeUtility;
+using Stubs;
 
 namespace UpgradePluginContract.Tests
 {
@@ -67,6 +68,14 @@ namespace UpgradePluginContract.Tests
                 File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
             }
             return copy;
+        }
+
+        /// <summary>
+        /// The stand-in's comms then configuration values, as a clone file holds them.
+        /// </summary>
+        public static ushort[] Configuration(StandInDevice standIn)
+        {
+            return new[] { standIn["Comms.UnitId"], standIn["Comms.Timeout"], standIn["Loop.Setpoint"], standIn["Loop.ProportionalBand"], standIn["Alarm.Threshold"] };
         }
 
         public static bool Run(Func<BackgroundWorker, UIFirmwareupgradedata, bool> pluginCall)

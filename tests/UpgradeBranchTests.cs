@@ -62,7 +62,7 @@ namespace UpgradePluginContract.Tests
                 Assert.True(Upgrade(new IFirmwareUpgradePlugin(), device, Host.Package("Mini8", "2.05"), settings), device.LogItems);
 
                 Assert.Equal("2.05", standIn.DeviceVersion);
-                Assert.Equal(new ushort[] { 43, 7, 77, 12, 130 }, new[] { standIn["Comms.UnitId"], standIn["Comms.Timeout"], standIn["Loop.Setpoint"], standIn["Loop.ProportionalBand"], standIn["Alarm.Threshold"] });
+                Assert.Equal(new ushort[] { 43, 7, 77, 12, 130 }, Host.Configuration(standIn));
             }
         }
     }
