@@ -168,8 +168,7 @@ namespace Evritor.CommonServices
 
         public bool LoadtheDevice(string networkName)
         {
-            long instrumentId;
-            if (!ReadValueDirectlyFromDevice(networkName, _parameterAddresses["Instrument.Id"], out instrumentId))
+            if (!IsAnswering(networkName))
             {
                 return false;
             }
@@ -199,8 +198,7 @@ namespace Evritor.CommonServices
 
         public bool ReLoadAddressSpace()
         {
-            long instrumentId;
-            return _loadedDevice != null && ReadValueDirectlyFromDevice(_loadedDevice, _parameterAddresses["Instrument.Id"], out instrumentId);
+            return _loadedDevice != null && IsAnswering(_loadedDevice);
         }
 
         /// <summary>
@@ -231,9 +229,8 @@ namespace Evritor.CommonServices
         /// </summary>
         public void DisableCommunicationCommand(int iSeconds)
         {
-            long instrumentId;
             Stopwatch stopwatch = Stopwatch.StartNew();
-            while (_loadedDevice != null && stopwatch.Elapsed.TotalSeconds < iSeconds && ReadValueDirectlyFromDevice(_loadedDevice, _parameterAddresses["Instrument.Id"], out instrumentId))
+            while (_loadedDevice != null && stopwatch.Elapsed.TotalSeconds < iSeconds && IsAnswering(_loadedDevice))
             {
                 Thread.Sleep(_pollMilliseconds);
             }
@@ -246,9 +243,8 @@ namespace Evritor.CommonServices
 
         public bool WaitUntilDeviceRestartsTalkingMODBUS(string ipAddress, int iSeconds)
         {
-            long instrumentId;
             Stopwatch stopwatch = Stopwatch.StartNew();
-            while (!ReadValueDirectlyFromDevice(ipAddress, _parameterAddresses["Instrument.Id"], out instrumentId))
+            while (!IsAnswering(ipAddress))
             {
                 if (stopwatch.Elapsed.TotalSeconds >= iSeconds)
                 {
@@ -551,6 +547,12 @@ namespace Evritor.CommonServices
             {
                 LogManager.WriteMessage(message);
             }
+        }
+
+        private bool IsAnswering(string networkName)
+        {
+            long instrumentId;
+            return ReadValueDirectlyFromDevice(networkName, _parameterAddresses["Instrument.Id"], out instrumentId);
         }
 
         private bool ReadCloneParameters(out Dictionary<string, ushort> values)
