@@ -209,10 +209,8 @@ namespace Evritor.UpgradePluginContract
                 //
                 CheckDeviceStatus_ConfirmHTTPEnabledNotInFUMode("Boot Upgrade Step 2: Checking " + GetDeviceName() + " status", 34);
 
-                // The boot image is read from the firmware package's extract path as boot.upg, not
-                // from the boot package. The boot package only supplies the special firmware in
-                // step 1.
-                if (Send_Boot_Upgrade_To_Device(_firmwareUPFExtractPath + "\\boot.upg", firmwareUpgradeDeviceInfo,
+                // The boot image is read from the boot package's extract path as boot.upg.
+                if (Send_Boot_Upgrade_To_Device(_bootUPFExtractPath + "\\boot.upg", firmwareUpgradeDeviceInfo,
                                                 uiFirmwareData, "Boot Upgrade Step 2: Boot Upgrade", 35) == false)
                 {
                     //Fail!!
@@ -308,10 +306,14 @@ namespace Evritor.UpgradePluginContract
             }
             catch (Exception ex)
             {
-                // Any exception from the steps is logged and reported as a plain failure. The
-                // device is not unloaded on this path.
+                // Any exception from the steps is logged and reported as a plain failure, after
+                // the device and the OPC server are unloaded.
                 LogManager.WriteErrorLog(GetUpgradeName(), "Perform_BootUpgrade", ex);
-
+                if (_eurombusOPCService != null)
+                {
+                    _eurombusOPCService.AutomaticallyUnloadDevice(true);
+                    _eurombusOPCService.UnLoadOPCServer();
+                }
                 return false;
             }
         }

@@ -393,9 +393,7 @@ namespace Evritor.UpgradePluginContract
                         UpdateLogInfoAndProgressInfo(DebugMessage, DebugMessage, (iProgressPercentage + 3));
                         LogManager.WriteMessage(DebugMessage);
                         
-                        // _upgradeOptions is read here before the null check further down, which
-                        // only runs on the path where the device is not in upgrade mode.
-                        if (this._upgradeOptions.FirmwareUpgradeRqd && DeviceSupports_Cloning())
+                        if (this._upgradeOptions != null && this._upgradeOptions.FirmwareUpgradeRqd && DeviceSupports_Cloning())
                         {
                             // The device may have lost its configuration in the failed earlier
                             // attempt. This flag makes the clone restore load the previously saved
@@ -946,6 +944,7 @@ namespace Evritor.UpgradePluginContract
                     LogManager.WriteMessage(DebugMessage);
 
                     string originalCloneFileNameWithPath = item.CloneFile;
+                    string cloneFileToLoad = item.CloneFile;
 
                     
                     DebugMessage = sProgressMessagePrefix + ": Path of the clone file: " + item.CloneFile;
@@ -957,14 +956,13 @@ namespace Evritor.UpgradePluginContract
                     // cut the device off from the network.
                     if (item.RetainDeviceCommsParameter && !DoesDeviceAlwaysAutomaticallyRetainCommsConfiguration())
                     {
-                        // This overwrites item.CloneFile. Later code that reads item.CloneFile
-                        // sees the generated copy, which is why the original path is kept for the
-                        // failure message.
-                        item.CloneFile=GenerateCloneFileName(item, "-new");
-                        _eurombusOPCService.ChangeExternalCloneFileCommsParameterToSyncWithDevice(item, originalCloneFileNameWithPath, item.CloneFile);
+                        // The copy is loaded in place of the user's file; item.CloneFile keeps the
+                        // user's path, so a retry starts again from the user's file.
+                        cloneFileToLoad = GenerateCloneFileName(item, "-new");
+                        _eurombusOPCService.ChangeExternalCloneFileCommsParameterToSyncWithDevice(item, originalCloneFileNameWithPath, cloneFileToLoad);
                     }
 
-                    if (LoadCloneFile(item.CloneFile, item))
+                    if (LoadCloneFile(cloneFileToLoad, item))
                     {
                         DebugMessage = sProgressMessagePrefix + ": Loading of the new clone file completed";
                         UpdateLogInfoAndProgressInfo(DebugMessage, DebugMessage, iProgressPercentage + 2);
@@ -1278,7 +1276,7 @@ namespace Evritor.UpgradePluginContract
         /// </summary>
         protected bool ResetDeviceUsingHTTP(string sProgressMessagePrefix, int iProgressBarPosition)
         {
-            bool boperationsuccessful = true;
+            bool boperationsuccessful = false;
             string DebugMessage = sProgressMessagePrefix + ": Resetting the " + GetDeviceName() + " using HTTP request";
             UpdateLogInfoAndProgressInfo(DebugMessage, DebugMessage, iProgressBarPosition);
             LogManager.WriteMessage(DebugMessage);
@@ -1743,13 +1741,12 @@ namespace Evritor.UpgradePluginContract
                     UpdateLogInfoAndProgressInfo(DebugMessage, DebugMessage, iProgressPercentage);
                     LogManager.WriteMessage(DebugMessage);
 
-                    // The upload result is not checked. Success is decided by the reset that
-                    // follows.
-                    this._httpManager.UploadBootFileToDevice(item.DeviceInfo.IP, bootUpgradeFilePath);
+                    // The device is reset whether or not the upload was taken.
+                    bool bUploaded = this._httpManager.UploadBootFileToDevice(item.DeviceInfo.IP, bootUpgradeFilePath);
 
                     // The reset and wait let the device start the uploaded boot image. The result
-                    // reflects the HTTP reset request.
-                    return ResetDeviceUsingHTTPAndWait(sProgressMessagePrefix, iProgressPercentage + 2);
+                    // reflects the upload and the HTTP reset request.
+                    return ResetDeviceUsingHTTPAndWait(sProgressMessagePrefix, iProgressPercentage + 2) && bUploaded;
                  }
             }
             catch (Exception ex)
@@ -1834,7 +1831,7 @@ namespace Evritor.UpgradePluginContract
                          this._firmwareUpgradeDeviceInfo.DeviceInfo.Type == "Mini8")
                 {
                     // These types have no read index. The read-and-compare step is skipped and
-                    // nothing is written to leave QuickCode.
+                    // the exit is written; a device that accepts it restarts.
                     jBUS_QuickCodeRead_Index = "";
                     jBUS_QuickCodeWrite_Index = "Qcode.QuickCodeExit.SaveAndExit";
                     jBUS_QuickCodeWrite_Value = "1";
@@ -1893,6 +1890,10 @@ namespace Evritor.UpgradePluginContract
                 }
                 else
                 {
+                    if (_eurombusOPCService.WriteValueToDevice(jBUS_QuickCodeWrite_Index, jBUS_QuickCodeWrite_Value))
+                    {
+                        WaitForDeviceToReset(sProgressMessagePrefix, iProgressPercentage + 2);
+                    }
                     boperationsuccessful = true;
                 }
                 

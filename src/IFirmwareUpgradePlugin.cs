@@ -187,7 +187,7 @@ namespace Evritor.UpgradePluginContract
 
                     // 5. Cleanup
                     FinalUnloadAndTidyUp("Clone File Loading", true, false, false, false, false, true);
-                    LogManager.WriteMessage("****** Clone File Loading Successful *******");
+                    LogManager.WriteMessage(Result ? "****** Clone File Loading Successful *******" : "****** Clone File Loading Unsuccessful *******");
                     LogManager.WriteMessage("*******************************************************************");
                     UpdateLogInfoAndProgressInfo(string.Empty, localstrLoginfo, 100);
                     UpdateLogInfoAndProgressInfo("Please check Log file to confirm the " + GetDeviceName() + " is correctly configured", localstrLoginfo, 100);
@@ -201,8 +201,14 @@ namespace Evritor.UpgradePluginContract
                     Result = false;
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                LogManager.WriteErrorLog(GetUpgradeName(), "Perform_CloneFileLoad", ex);
+                if (_eurombusOPCService != null)
+                {
+                    _eurombusOPCService.AutomaticallyUnloadDevice(true);
+                    _eurombusOPCService.UnLoadOPCServer();
+                }
                 Result = false;
             }
 
@@ -386,7 +392,9 @@ namespace Evritor.UpgradePluginContract
                     // STEP TWO
                     //      - Check for device firmware upgrade
                     //      - Send file if required
-                    if (_upgradeOptions.DeviceUpgradeRqd == true || _upgradeOptions.DeviceDowngrade == true)
+                    //      - Skipped when a required step 1 was sent and failed
+                    if ((_upgradeOptions.DeviceUpgradeRqd == true || _upgradeOptions.DeviceDowngrade == true) &&
+                        (returnValue == true || DoTheTFTPFirmwareUpgrade == false || _upgradeOptions.FirmwareUpgradeRqd == false))
                     {
                         returnValue = Perform_Device_Firmware_Upgrade(_iniFileAvailableFirmwareUpgradeData.DeviceFile, _firmwareUpgradeDeviceInfo, _backgroundWorker, _uiFirmwareUpgradeData);
                     }

@@ -51,7 +51,7 @@ namespace Stubs
             _registers[PasswordSet] = 1;
             _registers[Mode] = OperatorMode;
             _registers[AccessPasscode] = 0;
-            _registers[AccessGoto] = (ushort)(type.StartsWith("EPack") ? QuickStart : 0);
+            _registers[AccessGoto] = (ushort)(type.StartsWith("EPack") || type == "EPC2000" ? QuickStart : 0);
             _registers[HttpEnable] = 0;
             _registers[Mac] = 0x001A;
             _registers[Mac + 1] = (ushort)(0x2B00 | octets[1]);
@@ -197,11 +197,12 @@ namespace Stubs
                     _registers[AccessPasscode] = value;
                     return true;
                 case QcodeFinish:
-                    if (value == 1 && _registers[AccessGoto] == QuickStart)
+                    if (value != 1 || _registers[AccessGoto] != QuickStart)
                     {
-                        _registers[AccessGoto] = 0;
-                        Restart();
+                        return false;
                     }
+                    _registers[AccessGoto] = 0;
+                    Restart();
                     return true;
                 case AccessGoto:
                 case HttpEnable:

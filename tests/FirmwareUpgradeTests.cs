@@ -8,6 +8,20 @@ namespace UpgradePluginContract.Tests
 {
     public class FirmwareUpgradeTests
     {
+        private class HttpOffBeforeTheUpgradePlugin : IFirmwareUpgradePlugin
+        {
+            public override bool Execute_Upgrade()
+            {
+                _eurombusOPCService.EnableHTTPServer(_firmwareUpgradeDeviceInfo, false);
+                return base.Execute_Upgrade();
+            }
+
+            protected override int GetMinimumDeviceRebootTimeInSeconds()
+            {
+                return 1;
+            }
+        }
+
         private static bool Upgrade(FirmwareUpgradeData device, string package, UserConfigSettings settings = null)
         {
             return Host.Run((worker, ui) => new IFirmwareUpgradePlugin().Perform_FirmwareUpgrade(device, package, worker, ui, settings ?? Host.Settings()));
@@ -27,6 +41,20 @@ namespace UpgradePluginContract.Tests
                 Assert.Equal(new ushort[] { 11, 5, 250, 25, 300 }, Host.Configuration(standIn));
                 Assert.Equal(1, standIn["Comms.PasswordSet"]);
                 Assert.Equal(StandInDevice.OperatorMode, standIn["Instrument.Mode"]);
+            }
+        }
+
+        [Fact]
+        public void FirmwareThatCannotBeSentFailsTheUpgradeWithoutSendingTheDeviceImage()
+        {
+            using (StandInDevice standIn = new StandInDevice("127.0.0.14", "Mini8"))
+            {
+                FirmwareUpgradeData device = Host.Device("127.0.0.14", "Mini8");
+
+                Assert.False(Host.Run((worker, ui) => new HttpOffBeforeTheUpgradePlugin().Perform_FirmwareUpgrade(device, Host.Package("Mini8", "2.05"), worker, ui, Host.Settings())));
+
+                Assert.Equal("2.00", standIn.FirmwareVersion);
+                Assert.Equal("2.00", standIn.DeviceVersion);
             }
         }
 

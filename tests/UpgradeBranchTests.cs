@@ -37,6 +37,20 @@ namespace UpgradePluginContract.Tests
         }
 
         [Fact]
+        public void UpgradeOfAnEPC2000InQuickCodeTakesItOutOfQuickCode()
+        {
+            using (StandInDevice standIn = new StandInDevice("127.0.0.44", "EPC2000"))
+            {
+                FirmwareUpgradeData device = Host.Device("127.0.0.44", "EPC2000");
+
+                Assert.True(Upgrade(new IFirmwareUpgradePlugin(), device, Host.Package("EPC2000", "2.05"), Host.Settings()), device.LogItems);
+
+                Assert.Equal(0, standIn["Access.Goto"]);
+                Assert.Equal("2.05", standIn.DeviceVersion);
+            }
+        }
+
+        [Fact]
         public void PluginThatLeavesTheDeviceUninitialisedEndsWithItInQuickCode()
         {
             using (StandInDevice standIn = new StandInDevice("127.0.0.42", "EPack"))

@@ -42,6 +42,7 @@ namespace Evritor.CommonServices
             { "Access.Passcode", 131 },
             { "Access.Goto", 132 },
             { "Qcode.Finish", 133 },
+            { "Qcode.QuickCodeExit.SaveAndExit", 133 },
             { "Comms.HTTPEnable", 134 },
             { "Comms.MAC", 135 },
             { "Comms.UnitId", 140 },
